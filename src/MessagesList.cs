@@ -60,15 +60,17 @@ namespace torneTec.EIF.GUI.MessagesListControl
         /// <param name="logFile">path to the log file where messages will be logged</param>
         public MessagesList(int capacity, string logFile)
         {
+            // The parameterless constructor never creates the buffer, so the list only works once
+            // this constructor has been used at least once. It is created first, so that the
+            // refill in AdditionalInit starts this list empty.
+            messagesBuffer = new RingBuffer<MyMessage>(capacity);
+
             // This call is required by the Windows.Forms Designer.
             InitializeComponent();
 
             AdditionalInit();
 
             this.logFile = logFile;
-            // The parameterless constructor never creates the buffer, so the list only works once
-            // this constructor has been used at least once.
-            messagesBuffer = new RingBuffer<MyMessage>(capacity);
         }
 
         private List<ListViewItem> cacheItems = new List<ListViewItem>();
@@ -579,49 +581,7 @@ namespace torneTec.EIF.GUI.MessagesListControl
                     // column change. Otherwise only the newest message is appended.
                     if (messagesBuffer.CurrentPosition == 0 || refill)
                     {
-                        cacheItems.Clear();
-                        if (messagesBuffer.Count == messagesBuffer.Capacity)
-                        {
-                            // The "..." row is only shown when older messages have been dropped
-                            // from memory, that is, when more messages were added in total than
-                            // the buffer holds.
-                            if (messagesBuffer.TotalCount != messagesBuffer.Count)
-                            {
-                                ListViewItem lviDots = new ListViewItem("");
-                                lviDots.SubItems.Add("...");
-                                lviDots.SubItems.Add("");
-                                lviDots.SubItems.Add("");
-                                lviDots.SubItems.Add("");
-                                if(listView.Columns.Contains(colSubtype))
-                                {
-                                    lviDots.SubItems.Add("");
-                                }
-                                cacheItems.Add(lviDots);
-                            }
-                            for (int i = messagesBuffer.CurrentPosition; i < messagesBuffer.Capacity; i++)
-                            {
-                                // The buffer is full, so slots CurrentPosition..Capacity-1 hold
-                                // the oldest messages. Numbering: with capacity 100, 250 added in
-                                // total and CurrentPosition 50, slot 50 gets index 250-100-50+50 =
-                                // 150, shown as No. 151.
-                                ListViewItem lvi = FormatMessage(messagesBuffer[i], messagesBuffer.TotalCount - messagesBuffer.Capacity - messagesBuffer.CurrentPosition + i);
-                                if (lvi != null)
-                                {
-                                    cacheItems.Add(lvi);
-                                }
-                            }
-                        }
-                        // Slots 0..CurrentPosition-1 hold the newest messages. With TotalCount 250
-                        // and CurrentPosition 50, slot 0 gets index 200 and slot 49 gets index
-                        // 249, shown as No. 250.
-                        for (int i = 0; i < messagesBuffer.CurrentPosition; i++)
-                        {
-                            ListViewItem lvi = FormatMessage(messagesBuffer[i], messagesBuffer.TotalCount - messagesBuffer.CurrentPosition + i);
-                            if (lvi != null)
-                            {
-                                cacheItems.Add(lvi);
-                            }
-                        }
+                        RefillCache();
                     }
                     else
                     {
@@ -634,6 +594,15 @@ namespace torneTec.EIF.GUI.MessagesListControl
                         }
                     }
 
+                    listView.VirtualListSize = cacheItems.Count;
+                }
+
+                // A refill with nothing queued, after a filter click or a column change, rebuilds
+                // the rows from the buffer too. There is no buffer yet while the first list is
+                // being built, or ever with only the parameterless constructor.
+                if (refill && myCurrentMesgs.Count == 0 && messagesBuffer != null)
+                {
+                    RefillCache();
                     listView.VirtualListSize = cacheItems.Count;
                 }
                 myCurrentMesgs.Clear();
@@ -649,6 +618,56 @@ namespace torneTec.EIF.GUI.MessagesListControl
                 // client area.
                 columnText.Width = -1;
                 ResizeDescriptionColumn();
+            }
+        }
+
+        /// <summary>
+        /// Rebuilds the cached rows from the whole buffer, oldest first
+        /// </summary>
+        private void RefillCache()
+        {
+            cacheItems.Clear();
+            if (messagesBuffer.Count == messagesBuffer.Capacity)
+            {
+                // The "..." row is only shown when older messages have been dropped
+                // from memory, that is, when more messages were added in total than
+                // the buffer holds.
+                if (messagesBuffer.TotalCount != messagesBuffer.Count)
+                {
+                    ListViewItem lviDots = new ListViewItem("");
+                    lviDots.SubItems.Add("...");
+                    lviDots.SubItems.Add("");
+                    lviDots.SubItems.Add("");
+                    lviDots.SubItems.Add("");
+                    if(listView.Columns.Contains(colSubtype))
+                    {
+                        lviDots.SubItems.Add("");
+                    }
+                    cacheItems.Add(lviDots);
+                }
+                for (int i = messagesBuffer.CurrentPosition; i < messagesBuffer.Capacity; i++)
+                {
+                    // The buffer is full, so slots CurrentPosition..Capacity-1 hold
+                    // the oldest messages. Numbering: with capacity 100, 250 added in
+                    // total and CurrentPosition 50, slot 50 gets index 250-100-50+50 =
+                    // 150, shown as No. 151.
+                    ListViewItem lvi = FormatMessage(messagesBuffer[i], messagesBuffer.TotalCount - messagesBuffer.Capacity - messagesBuffer.CurrentPosition + i);
+                    if (lvi != null)
+                    {
+                        cacheItems.Add(lvi);
+                    }
+                }
+            }
+            // Slots 0..CurrentPosition-1 hold the newest messages. With TotalCount 250
+            // and CurrentPosition 50, slot 0 gets index 200 and slot 49 gets index
+            // 249, shown as No. 250.
+            for (int i = 0; i < messagesBuffer.CurrentPosition; i++)
+            {
+                ListViewItem lvi = FormatMessage(messagesBuffer[i], messagesBuffer.TotalCount - messagesBuffer.CurrentPosition + i);
+                if (lvi != null)
+                {
+                    cacheItems.Add(lvi);
+                }
             }
         }
 
@@ -929,9 +948,14 @@ namespace torneTec.EIF.GUI.MessagesListControl
             if (e.ItemIndex >= 0 && e.ItemIndex < cacheItems.Count)
             {
                 // A clone is handed out so that removing line breaks for display does not change
-                // the cached text, which the details dialog still shows in full.
-                e.Item = (ListViewItem)cacheItems[e.ItemIndex].Clone();
-                e.Item.SubItems[columnText.Index].Text = e.Item.SubItems[columnText.Index].Text.Replace("\r\n", "");
+                // the cached text, which the details dialog still shows in full. Mono leaves the
+                // clone's sub-items owned by the cached item and then draws none of them, so the
+                // row is an item built from the clone's sub-items.
+                ListViewItem clone = (ListViewItem)cacheItems[e.ItemIndex].Clone();
+                clone.SubItems[columnText.Index].Text = clone.SubItems[columnText.Index].Text.Replace("\r\n", "");
+                ListViewItem.ListViewSubItem[] subItems = new ListViewItem.ListViewSubItem[clone.SubItems.Count];
+                ((System.Collections.ICollection)clone.SubItems).CopyTo(subItems, 0);
+                e.Item = new ListViewItem(subItems, clone.ImageIndex);
             }
         }
     }
