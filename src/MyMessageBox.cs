@@ -25,7 +25,6 @@ namespace torneTec.EIF.GUI.MessagesListControl
             {
                 case MessageBoxIcon.Hand: pictureBoxIcon.Image = SystemIcons.Hand.ToBitmap(); break;
                 case MessageBoxIcon.Exclamation: pictureBoxIcon.Image = SystemIcons.Exclamation.ToBitmap(); break;
-                case MessageBoxIcon.Question: pictureBoxIcon.Image = SystemIcons.Question.ToBitmap(); break;
                 case MessageBoxIcon.Asterisk: pictureBoxIcon.Image = SystemIcons.Asterisk.ToBitmap(); break;
             }
             textBoxMessage.Text = text;
