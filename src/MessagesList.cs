@@ -427,7 +427,7 @@ namespace torneTec.EIF.GUI.MessagesListControl
         /// <summary>
         /// Writes the list of messages to the log file
         /// </summary>
-        /// <param name="untilNo">number of the last message shown in the list, or 0</param>
+        /// <param name="untilNo">number of the newest message, or 0</param>
         private void SaveToFile(int untilNo)
         {
             try
@@ -464,7 +464,7 @@ namespace torneTec.EIF.GUI.MessagesListControl
                     bool redundant = false;
                     if (untilNo > 0)
                     {
-                        // untilNo is the last number shown in the list. Its remainder against the
+                        // untilNo is the number of the newest message. Its remainder against the
                         // capacity is how many messages arrived after the last wrap, and only
                         // those are written because the earlier ones were saved when the buffer
                         // wrapped. With capacity 100 and untilNo 250, the remainder is 50, so the
@@ -867,12 +867,11 @@ namespace torneTec.EIF.GUI.MessagesListControl
         /// <param name="e"></param>
         public void clearAllToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            if (cacheItems.Count > 0)
+            if (messagesBuffer.Count > 0)
             {
-                ListViewItem lvi = cacheItems[cacheItems.Count - 1];
-                // The "No." column holds the one-based message number, and the last cached row
-                // carries the highest number currently shown.
-                int lastItemNo = Int32.Parse(lvi.SubItems[columnNo.Index].Text, System.Globalization.NumberStyles.Integer);
+                // The newest message carries the highest one-based number, also when a filter
+                // hides it or every row.
+                int lastItemNo = messagesBuffer.TotalCount;
                 SaveToFile(lastItemNo);
             }
             // The buffer is only cleared after the unsaved tail has been written, otherwise those

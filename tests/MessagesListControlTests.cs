@@ -227,6 +227,19 @@ public class MessagesListControlTests : IDisposable
         Assert.Equal("Errors: 0    Warnings: 0    Information: 0", Summary);
         Assert.Equal(new[] { "1", "2", "3", "4", "5", "6", "7", "8", "9", "10" }, LoggedTexts());
         Assert.Equal(4, File.ReadAllLines(logFile).Count(l => l.StartsWith("Time")));
+
+        // What a filter hides is saved too: after a wrap, the newest message, then every one.
+        ToolStrip toolStrip = (ToolStrip)view.Controls.Find("toolStrip", true)[0];
+        Post("11", "12", "13", "14");
+        control.AddMessage(MessageType.Error, "Core", null, "15");
+        WaitForRows(5);
+        toolStrip.Items["toolStripButtonError"].PerformClick();
+        MenuItem("Clear All").PerformClick();
+        Post("16", "17", "18", "19");
+        WaitForRows(4);
+        toolStrip.Items["toolStripButtonInformation"].PerformClick();
+        MenuItem("Clear All").PerformClick();
+        Assert.Equal(Enumerable.Range(1, 19).Select(i => i.ToString()), LoggedTexts());
     }
 
     [Fact]
