@@ -134,6 +134,7 @@ namespace torneTec.EIF.GUI.MessagesListControl
                                                     catch (Exception e)     // user typo or no access directory
                                                     {
                                                         defaultLogPath = "C:\\";                // if an error occured use the C:
+                                                        logFile = defaultLogPath + fileName;
                                                     }
                                                 }
                                                 else
@@ -175,6 +176,7 @@ namespace torneTec.EIF.GUI.MessagesListControl
                                                     catch (Exception e)     // user typo or no access directory
                                                     {
                                                         defaultLogPath = "C:\\";                // if an error occured use the C:
+                                                        logFile = defaultLogPath + fileName;
                                                     }
                                                 }                                          
                                             }
