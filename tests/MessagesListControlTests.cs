@@ -29,6 +29,10 @@ public class MessagesListControlTests : IDisposable
 
     public void Dispose()
     {
+        // A 1 ms timer can raise Elapsed once more after its Stop. Its refresh is let in here, or
+        // it would take the next test's messages from the queue that all views share.
+        Thread.Sleep(200);
+        Application.DoEvents();
         form.Dispose();
     }
 
