@@ -470,9 +470,9 @@ namespace torneTec.EIF.GUI.MessagesListControl
                         // wrapped. With capacity 100 and untilNo 250, the remainder is 50, so the
                         // last 50 are written. A remainder of 0 means everything was already saved
                         // during the wrap, so nothing is written at all.
-                        int reminder = untilNo % messagesBuffer.Capacity;
-                        startIndex = (messagesBuffer.TotalCount > messagesBuffer.Capacity) ? (messagesBuffer.TotalCount - reminder) : 0;
-                        if (reminder == 0)
+                        int remainder = untilNo % messagesBuffer.Capacity;
+                        startIndex = (messagesBuffer.TotalCount > messagesBuffer.Capacity) ? (messagesBuffer.TotalCount - remainder) : 0;
+                        if (remainder == 0)
                         {
                             redundant = true;
                         }
@@ -706,8 +706,8 @@ namespace torneTec.EIF.GUI.MessagesListControl
                 string strText = "";
                 ListViewItem lvi = new ListViewItem();
 
-                Color colBackground;
-                colBackground = new System.Drawing.Color();
+                Color colForeground;
+                colForeground = new System.Drawing.Color();
 
 
                 switch (mesg.MesgType)
@@ -716,7 +716,7 @@ namespace torneTec.EIF.GUI.MessagesListControl
                         {
                             strText = "Info";
 
-                            colBackground = Color.Black;
+                            colForeground = Color.Black;
 
                             // set image (Information)
                             lvi.ImageIndex = imageListMessgType.Images.IndexOfKey("Information.bmp");
@@ -727,7 +727,7 @@ namespace torneTec.EIF.GUI.MessagesListControl
                         {
                             strText = "Warning";
 
-                            colBackground = Color.Blue;
+                            colForeground = Color.Blue;
 
                             // set image (Warning)
                             lvi.ImageIndex = imageListMessgType.Images.IndexOfKey("warning.bmp");
@@ -737,7 +737,7 @@ namespace torneTec.EIF.GUI.MessagesListControl
                         {
                             strText = "Error";
 
-                            colBackground = Color.Red;
+                            colForeground = Color.Red;
 
                             // set image (Critical)
                             lvi.ImageIndex = imageListMessgType.Images.IndexOfKey("Critical.bmp");
@@ -747,7 +747,7 @@ namespace torneTec.EIF.GUI.MessagesListControl
                         {
                             strText = "Info";
 
-                            colBackground = Color.Black;
+                            colForeground = Color.Black;
 
                             // set image (Information)
                             lvi.ImageIndex = imageListMessgType.Images.IndexOfKey("Information.bmp");
@@ -755,7 +755,7 @@ namespace torneTec.EIF.GUI.MessagesListControl
                         }
                 }
 
-                lvi.ForeColor = colBackground;
+                lvi.ForeColor = colForeground;
 
                 lvi.Text = strText;
                 lvi.SubItems.Add((index + 1).ToString());
