@@ -707,7 +707,6 @@ namespace torneTec.EIF.GUI.MessagesListControl
                 ListViewItem lvi = new ListViewItem();
 
                 Color colForeground;
-                colForeground = new System.Drawing.Color();
 
 
                 switch (mesg.MesgType)
@@ -871,8 +870,7 @@ namespace torneTec.EIF.GUI.MessagesListControl
             {
                 // The newest message carries the highest one-based number, also when a filter
                 // hides it or every row.
-                int lastItemNo = messagesBuffer.TotalCount;
-                SaveToFile(lastItemNo);
+                SaveToFile(messagesBuffer.TotalCount);
             }
             // The buffer is only cleared after the unsaved tail has been written, otherwise those
             // messages would be lost.

@@ -36,8 +36,7 @@ namespace torneTec.EIF.GUI.MessagesListControl
             {
                 // The index wraps on Capacity, so it is a physical slot and not an age; with
                 // Capacity 4, index 5 reads slot 1.
-                int bufferIndex = index % Capacity;
-                return _buffer[bufferIndex];
+                return _buffer[index % Capacity];
             }
         }
 
